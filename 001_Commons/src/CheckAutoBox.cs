@@ -100,9 +100,8 @@ namespace Commons
             // B is the mask of colbits low ones; with Value 0x2C, bit 2, colbits 1: (0x2C >> 2) &
             // 1 = 1, so the box is checked.
             A &= B;
-            // Only a field equal to exactly 1 counts as checked, so with colbits above 1 the
-            // all-ones value written on check reads back unchecked.
-            if (A == 1)
+            // A field of all ones, the value written on check, counts as checked.
+            if (A == B)
             {
                 Checked = true;
             }

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ConfigControls;
+using Xunit;
+
+/// <summary>
+/// Test host: a main form that hands CControls the device layout through its events and records
+/// what CControls hands back.
+/// </summary>
+class Host : Form
+{
+    public static readonly uint[] Empty = { 5, 6, 7 };
+    public static readonly uint[] Develop = Enumerable.Range(0x1F0, 8).Select(i => (uint)i).ToArray();
+    public CControls Bar = new CControls();
+    public byte[] Memory = new byte[512];
+    public byte[] Versions = { 0x81 };
+    public Dictionary<int, string> Names = new Dictionary<int, string>();
+    public List<byte[]> Loaded = new List<byte[]>();
+    public List<bool> Help = new List<bool>();
+    public List<bool> Correctness = new List<bool>();
+    public List<string> Devices = new List<string>();
+    public List<string> Statuses = new List<string>();
+    public string ModDate;
+
+    public Host()
+    {
+        Bar.Tag = "";
+        Bar.progname = "Тестовый конфигуратор";
+        Bar.version = "1.2.3";
+        Bar.GetEEPROM += () => Memory;
+        Bar.GetDeviceInfo += () => new uint[] { 0, 8, 0, 1, 2, 3, 8, 23, 4 };
+        Bar.GetEmptyBytes += () => Empty;
+        Bar.GetDevelopBytes += () => Develop;
+        Bar.GetVersionBytes += () => Versions;
+        Bar.SetEEPROM += eep => Loaded.Add((byte[])eep.Clone());
+        Bar.Get_Tvalues += key => Names.ContainsKey(key) ? Names[key] : "";
+        Bar.Set_Tvalues += (key, text) => Names[key] = text;
+        Bar.SHOW_HELP += on => Help.Add(on);
+        Bar.CorrCha += on => Correctness.Add(on);
+        Bar.DeviceChange += device => Devices.Add(device);
+        Bar.OnStatusChange += () => Statuses.Add(Status);
+        Bar.ModifyDate += (date, version, counter) => ModDate = date + " " + version + " " + counter;
+        Bar.Dock = DockStyle.Bottom;
+        Controls.Add(Bar);
+        Load += (s, e) => Bar.Start();
+    }
+
+    public string Status { get { Commons.CommonS.Status status = Bar.status_string; return status.Text; } }
+
+    public System.Drawing.Color StatusColor { get { Commons.CommonS.Status status = Bar.status_string; return status.ForeColor; } }
+
+    public T Find<T>(string name) where T : Control
+    {
+        return (T)Bar.Controls.Find(name, true)[0];
+    }
+
+    public object Call(string method, params object[] args)
+    {
+        return typeof(CControls).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Bar, args);
+    }
+
+    public static void Pump(Func<bool> done, int ms = 20000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.ElapsedMilliseconds < ms)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(done(), "timed out");
+    }
+}
