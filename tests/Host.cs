@@ -24,8 +24,10 @@ class Host : Form
     public List<bool> Help = new List<bool>();
     public List<bool> Correctness = new List<bool>();
     public List<string> Devices = new List<string>();
-    public List<string> Statuses = new List<string>();
+    public List<Commons.CommonS.Status> Statuses = new List<Commons.CommonS.Status>();
+    public List<string> Messages = new List<string>();
     public string ModDate;
+    readonly System.Windows.Forms.Timer dialogs = new System.Windows.Forms.Timer { Interval = 50 };
 
     public Host()
     {
@@ -43,11 +45,31 @@ class Host : Form
         Bar.SHOW_HELP += on => Help.Add(on);
         Bar.CorrCha += on => Correctness.Add(on);
         Bar.DeviceChange += device => Devices.Add(device);
-        Bar.OnStatusChange += () => Statuses.Add(Status);
+        Bar.OnStatusChange += () => Statuses.Add(Bar.status_string);
         Bar.ModifyDate += (date, version, counter) => ModDate = date + " " + version + " " + counter;
         Bar.Dock = DockStyle.Bottom;
         Controls.Add(Bar);
         Load += (s, e) => Bar.Start();
+        dialogs.Tick += CloseMessageBoxes;
+        dialogs.Start();
+    }
+
+    /// <summary>
+    /// Closes any open message box with OK and keeps its text.
+    /// </summary>
+    void CloseMessageBoxes(object sender, EventArgs e)
+    {
+        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+        {
+            Messages.Add(string.Join("", box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box))));
+            box.DialogResult = DialogResult.OK;
+        }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        dialogs.Dispose();
+        base.Dispose(disposing);
     }
 
     public string Status { get { Commons.CommonS.Status status = Bar.status_string; return status.Text; } }

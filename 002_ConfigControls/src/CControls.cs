@@ -1851,7 +1851,7 @@ namespace ConfigControls
             }
             else
             {                
-                if (buffer.message.Contains("[Е7]") || buffer.message.Contains("[Е13]"))
+                if (buffer.message.Contains("[E7]") || buffer.message.Contains("[E13]"))
                 {
                     status_string.ForeColor = Color.Black;
                 }
@@ -2206,18 +2206,9 @@ namespace ConfigControls
                             }
                         }
                         attempts++;
-                        // A missing acknowledgement keeps the loop going with no attempt limit, so
-                        // the block is resent until the device answers or the worker is cancelled.
-                        if (ansawer == null)
-                        {
-                            checkans = true;
-                        }
-                        else 
-                        {
-                            // A wrong acknowledgement byte is retried while attempts are 3 or
-                            // fewer, four sends in all.
-                            checkans = ((ansawer[0] != 0x55) && attempts <= 3);
-                        }
+                        // A missing or wrong acknowledgement is retried while attempts are 3 or
+                        // fewer, four sends in all.
+                        checkans = ((ansawer == null || ansawer[0] != 0x55) && attempts <= 3);
                     } while (checkans);
                     if (ansawer == null)
                     {
@@ -2440,9 +2431,8 @@ namespace ConfigControls
                 attempts++;
                 checkans = (answer[0] != 0x55 && attempts < 3);
             } while (checkans);
-            // When the third try is the one that answers 0x55, attempts is also 3 and the warning
-            // is still shown.
-            if (attempts >= 3)
+            // The warning is shown only when no try was answered 0x55.
+            if (answer[0] != 0x55)
             {
                 Bytes_and_Message tmp;
                 tmp.bytes = null;
@@ -2532,10 +2522,8 @@ namespace ConfigControls
                 else 
                 {
                     bool complete = false;
-                    // Writing to all devices continues with the next address above the current
-                    // one; the loop runs down? no: it runs upward and the last "(+)" found wins,
-                    // so the highest remaining address is written next and lower ones between are
-                    // reached on later rounds only if still above it.
+                    // Writing to all devices continues with the next found address above the
+                    // current one.
                     for (int i = int.Parse(currentdevice) + 1; i <= amountOfDevices; i++)
                     {
                         if (SelectD_AddressComboBox.Items[i].ToString().Contains("(+)"))
@@ -2543,6 +2531,7 @@ namespace ConfigControls
                             currentdevice = SelectD_AddressComboBox.Items[i].ToString().Replace(" (+)", "");
                             SelectD_AddressComboBox.SelectedIndex = i;
                             complete = true;
+                            break;
                         }
                     }
                     if (complete)
@@ -2551,6 +2540,7 @@ namespace ConfigControls
                     }
                     else 
                     {                        
+                        updAll = false;
                         string Devices = "";
                         for (int i = 0; i <= amountOfDevices; i++)
                         {
