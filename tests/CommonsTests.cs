@@ -54,18 +54,19 @@ public class CommonsTests
     [Fact]
     public void ComboAutoBox_LeavingWithUnknownTextSelectsFirstItemAndReportsError()
     {
+        MethodInfo leave = typeof(ComboAutoBox).GetMethod("OnLeave", BindingFlags.NonPublic | BindingFlags.Instance);
         var box = new ComboAutoBox();
         box.A_values = "0#3";
         int errors = 0;
         box.OnERRORStatusChange += () => errors++;
         box.SelectedIndex = -1;
         box.Text = "9";
-        typeof(ComboAutoBox).GetMethod("OnLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+        leave.Invoke(box, new object[] { EventArgs.Empty });
         Assert.Equal(0, box.SelectedIndex);
         Assert.Equal(1, errors);
 
         box.Text = "2";
-        typeof(ComboAutoBox).GetMethod("OnLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+        leave.Invoke(box, new object[] { EventArgs.Empty });
         Assert.Equal("2", box.SelectedItem);
         Assert.Equal(1, errors);
     }
