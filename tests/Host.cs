@@ -18,7 +18,6 @@ class Host : Form
     public static readonly uint[] Develop = Enumerable.Range(0x1F0, 8).Select(i => (uint)i).ToArray();
     public CControls Bar = new CControls();
     public byte[] Memory = new byte[512];
-    public byte[] Versions = { 0x81 };
     public Dictionary<int, string> Names = new Dictionary<int, string>();
     public List<byte[]> Loaded = new List<byte[]>();
     public List<bool> Help = new List<bool>();
@@ -38,7 +37,7 @@ class Host : Form
         Bar.GetDeviceInfo += () => new uint[] { 0, 8, 0, 1, 2, 3, 8, 23, 4 };
         Bar.GetEmptyBytes += () => Empty;
         Bar.GetDevelopBytes += () => Develop;
-        Bar.GetVersionBytes += () => Versions;
+        Bar.GetVersionBytes += () => new byte[] { 0x81 };
         Bar.SetEEPROM += eep => Loaded.Add((byte[])eep.Clone());
         Bar.Get_Tvalues += key => Names.ContainsKey(key) ? Names[key] : "";
         Bar.Set_Tvalues += (key, text) => Names[key] = text;
