@@ -220,20 +220,43 @@ public class DeviceTests : IDisposable
         using (var device = new Device("1,3,5"))
         using (var host = Open())
         {
+            // A plain write writes the chosen device alone; lines the stand-in printed before
+            // the write began, such as frames it took in while frozen, are skipped.
+            Action<int> plainWrite = index =>
+            {
+                int before = device.Lines.Length;
+                string address = "addr=" + index + " ";
+                List(host).SelectedIndex = index;
+                Write(host);
+                Assert.Equal("Запись настроек в прибор завершена успешно!", host.Messages.Last());
+                Assert.All(device.Lines.Skip(before).SkipWhile(l => !l.StartsWith(address)).Where(l => l.Contains(" write ")), l => Assert.StartsWith(address, l));
+            };
+
+            // With no device found, nothing is written and a later plain write stays plain.
+            Assert.False(host.Bar.UpdateAll());
+            Assert.DoesNotContain(device.Lines, l => l.Contains(" write "));
+            Search(host);
+            plainWrite(3);
+            host.Messages.Clear();
+
             int completed = 0;
             host.Bar.OnUpdAllComplete += () => completed++;
-            Search(host);
             Assert.True(host.Bar.UpdateAll());
             Host.Pump(() => completed > 0);
             Assert.Equal(new[] { "Запись настроек в приборы с адресами:\n 1; 3; 5;\nзавершена успешно!" }, host.Messages);
-            Assert.Equal(new[] { "addr=1", "addr=3", "addr=5" }, device.Lines.Where(l => l.Contains(" write ")).Select(l => l.Split(' ')[0]).Distinct());
+            Assert.Equal(new[] { "addr=1", "addr=3", "addr=5" }, device.Lines.Where(l => l.Contains(" write ")).Select(l => l.Split(' ')[0]).Distinct().OrderBy(a => a));
+            plainWrite(3);
 
-            // A plain write after it writes the chosen device alone.
-            int writes = device.Lines.Count(l => l.Contains(" write "));
-            List(host).SelectedIndex = 3;
-            Write(host);
-            Assert.Equal("Запись настроек в прибор завершена успешно!", host.Messages.Last());
-            Assert.All(device.Lines.Where(l => l.Contains(" write ")).Skip(writes), l => Assert.StartsWith("addr=3 ", l));
+            // A write to all that stops on an error, here device 3 falling silent during its
+            // write, ends there.
+            int sent = device.Lines.Length;
+            Assert.True(host.Bar.UpdateAll());
+            Host.Pump(() => device.Lines.Skip(sent).Contains("addr=3 read mem=0x0004 count=1"));
+            device.Signal("STOP");
+            Wait(host);
+            device.Signal("CONT");
+            Assert.Equal("[E10]Ошибка связи", host.Status);
+            plainWrite(1);
         }
     }
 

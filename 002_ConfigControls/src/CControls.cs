@@ -838,7 +838,6 @@ namespace ConfigControls
         #endregion
         public bool UpdateAll() 
         {
-            updAll = true;
             bool complete = false;
             // Walks downward so the lowest address marked "(+)" is selected last and written
             // first; returns false and writes nothing when no device was found.
@@ -853,6 +852,7 @@ namespace ConfigControls
             }
             if (complete)
             {
+                updAll = true;
                 MakeButton_Click(null, null);
             }
             return complete;
@@ -1470,6 +1470,7 @@ namespace ConfigControls
             }
             catch
             {
+                updAll = false;
                 status_string.Text = "[E5]Невозможно открыть " + ComboBoxPorts.SelectedItem.ToString()+" !";
                 status_string.ForeColor = Color.Red;
                 if (OnStatusChange != null)
@@ -2273,6 +2274,7 @@ namespace ConfigControls
             }
             else
             {
+                updAll = false;
                 status_string.ForeColor = Color.Red;
                 SystemSounds.Beep.Play();
                 status_string.Text = "[E10]Ошибка связи";
@@ -2483,6 +2485,7 @@ namespace ConfigControls
             }
             else
             {
+                updAll = false;
                 status_string.ForeColor = Color.Red;
                 SystemSounds.Beep.Play();
                 status_string.Text = "[E10]Ошибка связи";
@@ -2642,6 +2645,7 @@ namespace ConfigControls
             }
             else
             {
+                updAll = false;
                 status_string.ForeColor = Color.Red;
                 SystemSounds.Beep.Play();
                 status_string.Text = "[E10]Ошибка связи";
