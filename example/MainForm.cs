@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -44,6 +45,10 @@ namespace Example
             cControls.SetTopStatus += filename => Text = "Пример конфигуратора - " + Path.GetFileName(filename);
             cControls.SHOW_HELP += on => { helpMode = on; helpLabel.Text = ""; };
             cControls.MdSpeed += () => 9600;
+            //окно "Дополнительно": приходит состояние до переключения
+            cControls.SHOW_ADV += on => advLabel.Visible = !on;
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.F1) cControls.HotkeyHelp(); };
+            perezaprosComboBox.OnERRORStatusChange += () => { statusLabel.Text = "Недопустимое значение, выбрано первое"; statusLabel.ForeColor = Color.Red; };
             zummerCheckBox.SetEEP += SetField;
             perezaprosComboBox.SetEEP += SetField;
             zummerCheckBox.MouseEnter += (s, e) => ShowHelp(zummerCheckBox.A_name);
@@ -116,7 +121,11 @@ namespace Example
 
         private void UpdateAllButton_Click(object sender, EventArgs e)
         {
-            cControls.UpdateAll();
+            if (!cControls.UpdateAll())
+            {
+                statusLabel.Text = "Нет найденных приборов, выполните поиск";
+                statusLabel.ForeColor = Color.Black;
+            }
         }
 
         private void PresetsButton_Click(object sender, EventArgs e)
@@ -136,6 +145,7 @@ namespace Example
             this.ModbusButton = new System.Windows.Forms.Button();
             this.updateAllButton = new System.Windows.Forms.Button();
             this.presetsButton = new System.Windows.Forms.Button();
+            this.advLabel = new System.Windows.Forms.Label();
             this.statusLabel = new System.Windows.Forms.Label();
             this.dateLabel = new System.Windows.Forms.Label();
             this.cControls = new ConfigControls.CControls();
@@ -224,6 +234,15 @@ namespace Example
             this.presetsButton.Text = "Предустановки";
             this.presetsButton.Click += new System.EventHandler(this.PresetsButton_Click);
             // 
+            // advLabel
+            // 
+            this.advLabel.Location = new System.Drawing.Point(12, 185);
+            this.advLabel.Name = "advLabel";
+            this.advLabel.Size = new System.Drawing.Size(360, 16);
+            this.advLabel.TabIndex = 11;
+            this.advLabel.Text = "Расширенный режим";
+            this.advLabel.Visible = false;
+            // 
             // statusLabel
             // 
             this.statusLabel.Location = new System.Drawing.Point(12, 250);
@@ -258,11 +277,13 @@ namespace Example
             this.Controls.Add(this.ModbusButton);
             this.Controls.Add(this.updateAllButton);
             this.Controls.Add(this.presetsButton);
+            this.Controls.Add(this.advLabel);
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.dateLabel);
             this.Controls.Add(this.cControls);
             this.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(204)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
+            this.KeyPreview = true;
             this.MaximizeBox = false;
             this.Name = "MainForm";
             this.Text = "Пример конфигуратора";
@@ -280,6 +301,7 @@ namespace Example
         private System.Windows.Forms.Button ModbusButton;
         private System.Windows.Forms.Button updateAllButton;
         private System.Windows.Forms.Button presetsButton;
+        private System.Windows.Forms.Label advLabel;
         private System.Windows.Forms.Label statusLabel;
         private System.Windows.Forms.Label dateLabel;
         private ConfigControls.CControls cControls;
