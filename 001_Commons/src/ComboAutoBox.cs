@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
 using System.Media;
 
@@ -142,10 +143,12 @@ namespace Commons
         {
             base.OnSelectedIndexChanged(e);
             if (SelectedItem == null) { return; }
+            int item = -1;
             for (int i = 0; i < 256; i++)
             {
-                // Looks up the value by text, so two values with the same text each raise SetEEP.
-                if (itemsS[i] == SelectedItem.ToString())
+                // Items follow the values in order, so the selected index names one value even
+                // when two values share the same text.
+                if (itemsS[i] != "" && ++item == SelectedIndex)
                 {
                     if (SetEEP != null) { SetEEP(this, eep, bit, colbits, (byte)i); }
                 }
@@ -161,19 +164,19 @@ namespace Commons
                 B += (byte)Math.Pow(2, i);
             }
             A &= B;
-            // A value with no item sets SelectedItem to an empty string, which matches no entry in
-            // Items.
-            SelectedItem = itemsS[A];
+            // A value with an item is selected by its place among the values, as two values may
+            // share a text; one with no item sets SelectedItem to an empty string, which matches
+            // no entry in Items.
+            if (itemsS[A] != "") { SelectedIndex = itemsS.Take(A).Count(s => s != ""); }
+            else { SelectedItem = itemsS[A]; }
         }
 
         public delegate void ERCHANGESTATUS();
         public event ERCHANGESTATUS OnERRORStatusChange;
 
-        /// <summary>
-        /// Leaving without base.OnLeave skips the Leave event for handlers on this control.
-        /// </summary>
         protected override void OnLeave(EventArgs e)
         {
+            base.OnLeave(e);
             GetUsersValue();
         }
 
