@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using Commons;
@@ -41,7 +42,38 @@ public class CControlsTests : IDisposable
         {
             File.Delete(settings);
         }
+
+        // A machine with no serial ports: this thread alone sees an empty /dev while it starts.
+        int mountNamespace = open("/proc/thread-self/ns/mnt", 0);
+        string current = Directory.GetCurrentDirectory();
+        Assert.Equal(0, unshare(0x20000));
+        try
+        {
+            Assert.Equal(0, mount(null, "/", null, 0x4000 | 0x40000, IntPtr.Zero));
+            Assert.Equal(0, mount("none", "/dev", "tmpfs", 0, IntPtr.Zero));
+            Assert.Empty(System.IO.Ports.SerialPort.GetPortNames());
+            using (var host = new Host())
+            {
+                host.Show();
+                var ports = host.Find<ComboAutoBox>("ComboBoxPorts");
+                Assert.Empty(ports.Items);
+                Assert.Equal(-1, ports.SelectedIndex);
+                Assert.False(host.Find<Button>("DeviceAdressButton").Enabled);
+            }
+        }
+        finally
+        {
+            Assert.Equal(0, setns(mountNamespace, 0x20000));
+            close(mountNamespace);
+            Directory.SetCurrentDirectory(current);
+        }
     }
+
+    [DllImport("libc")] static extern int open(string path, int flags);
+    [DllImport("libc")] static extern int close(int fd);
+    [DllImport("libc")] static extern int unshare(int flags);
+    [DllImport("libc")] static extern int setns(int fd, int nstype);
+    [DllImport("libc")] static extern int mount(string source, string target, string type, ulong flags, IntPtr data);
 
     [Fact]
     public void About_OpensOneBoxAtATime()

@@ -208,7 +208,7 @@ public class DeviceTests : IDisposable
 
             List(host).SelectedIndex = 1;
             Write(host);
-            Assert.Equal("[E10]Ошибка связи", host.Status);
+            Assert.Equal("[E13]Версия ПО прибора отличается от поддерживаемых, или другой тип прибора", host.Status);
             Assert.DoesNotContain(device.Lines, l => l.Contains(" write "));
             Assert.True(host.Find<Button>("MakeButton").Enabled);
         }

@@ -288,19 +288,26 @@ namespace ConfigControls
                 {
                     //запись имени порта для новых запусков
                     string buf = Path.Combine(Application.StartupPath, "settings.xml");
-                    // settings.xml is rewritten from scratch on each successful connect, so it
-                    // holds only the last port name; other saved settings in it are lost.
-                    XmlTextWriter writerbuf = new XmlTextWriter(buf, System.Text.Encoding.UTF8);
-                    writerbuf.Formatting = Formatting.Indented;
-                    writerbuf.WriteProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
-                    writerbuf.WriteStartElement("SETTINGS");
-                    writerbuf.Close();
+                    // settings.xml is made only when missing; the port name replaces the one saved
+                    // before and other saved settings in it stay.
+                    if (!File.Exists(buf))
+                    {
+                        XmlTextWriter writerbuf = new XmlTextWriter(buf, System.Text.Encoding.UTF8);
+                        writerbuf.Formatting = Formatting.Indented;
+                        writerbuf.WriteProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
+                        writerbuf.WriteStartElement("SETTINGS");
+                        writerbuf.Close();
+                    }
                     XmlDocument xmlBuf = new XmlDocument();
                     xmlBuf.Load(buf);
                     XmlNode nodeRootBuf = xmlBuf.DocumentElement;
                     XmlElement nodeCOMPortBuf = xmlBuf.CreateElement("COM_порт");
                     XmlText textCOMPortBuf = xmlBuf.CreateTextNode(serialPort.PortName);
                     nodeCOMPortBuf.AppendChild(textCOMPortBuf);
+                    if (nodeRootBuf["COM_порт"] != null)
+                    {
+                        nodeRootBuf.RemoveChild(nodeRootBuf["COM_порт"]);
+                    }
                     nodeRootBuf.AppendChild(nodeCOMPortBuf);
                     xmlBuf.Save(buf);
 
@@ -430,13 +437,16 @@ namespace ConfigControls
                         }
                         ClearPort();
                         DeviceDetection.RunWorkerAsync();
+                        DeviceAddrCLICKED=true;
                     }
-                    DeviceAddrCLICKED=true;
                 }
                 else 
                 {
                     DeviceAddrCLICKED=false;
                     DeviceAdressButton.Image = Properties.Resources.Find;
+                    // The button comes back when the stopped search has ended
+                    // (DeviceDetection_RunWorkerCompleted).
+                    DeviceAdressButton.Enabled = false;
                     DeviceDetection.CancelAsync();
                     for (int adr = amountOfDevices; adr >= 0; adr--)
                     {
@@ -901,6 +911,12 @@ namespace ConfigControls
             {
                 Connection.RunWorkerAsync();                
             }            
+            else
+            {
+                // A failed version query ends as a failed read does: link error, port closed,
+                // buttons back.
+                Connection_RunWorkerCompleted(sender, e);
+            }
         }
         #endregion
 
@@ -1334,8 +1350,11 @@ namespace ConfigControls
                 {                    
                     ComboBoxPorts.Items.Add(buf);
                 }
-                // Fails when no ports exist, since index 0 is set on an empty list.
-                ComboBoxPorts.SelectedIndex = 0; 
+                // With no ports the list stays empty and nothing is selected.
+                if (ports.Length > 0)
+                {
+                    ComboBoxPorts.SelectedIndex = 0;
+                }
                 //отображение ранее открытого порта
                 string settingsname = Path.Combine(Application.StartupPath, "settings.xml");
                 if (File.Exists(settingsname))
@@ -1410,7 +1429,8 @@ namespace ConfigControls
         {
             bool Found = false;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity");
-            foreach (ManagementObject queryObj in searcher.Get())
+            ManagementObjectCollection queryObjs = searcher.Get();
+            foreach (ManagementObject queryObj in queryObjs)
             {
                 object name = queryObj.GetPropertyValue("Name");
                 if (name != null) 
@@ -1442,7 +1462,10 @@ namespace ConfigControls
                         }
                     }
                 }
+                queryObj.Dispose();
             }
+            queryObjs.Dispose();
+            searcher.Dispose();
             return Found;
         }
         #endregion
@@ -2100,7 +2123,8 @@ namespace ConfigControls
                     OnStatusChange();
                 }
             }                        
-            if (!patcher)
+            // In patch mode a read that succeeded goes on to the write, which unblocks at its end.
+            if (!patcher || e.Cancelled || e.Error != null)
             {
                 serialPort.Close();
                 ConnectButton.Enabled = true;
@@ -2593,8 +2617,8 @@ namespace ConfigControls
                 }
                 if (!ValidVersion)
                 {
+                    // Not cancelled, as a cancelled worker drops its result.
                     e.Result = "[E13]Версия ПО прибора отличается от поддерживаемых, или другой тип прибора";
-                    e.Cancel = true;
                     return;
                 }
             }
@@ -2638,7 +2662,7 @@ namespace ConfigControls
 
         private void Counter_of_Makes_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         { 
-            if (!e.Cancelled && e.Error == null)
+            if (!e.Cancelled && e.Error == null && e.Result == null)
             {
                 ModInfo();
                 Configure.RunWorkerAsync();
@@ -2648,7 +2672,7 @@ namespace ConfigControls
                 updAll = false;
                 status_string.ForeColor = Color.Red;
                 SystemSounds.Beep.Play();
-                status_string.Text = "[E10]Ошибка связи";
+                status_string.Text = (e.Cancelled || e.Error != null) ? "[E10]Ошибка связи" : (string)e.Result;
                 if (OnStatusChange != null)
                 {
                     OnStatusChange();
