@@ -91,17 +91,17 @@ namespace Commons
             // Setting Checked true first means the final assignment below always changes state
             // when the field reads 0, so an unchecked box still raises a change.
             Checked = true;
-            int A = Value >> bit;
-            byte B = 0;
+            int field = Value >> bit;
+            byte mask = 0;
             for (int i = 0; i < colbits; i++)
             {
-                B += (byte)Math.Pow(2, i);
+                mask += (byte)Math.Pow(2, i);
             }
-            // B is the mask of colbits low ones; with Value 0x2C, bit 2, colbits 1: (0x2C >> 2) &
+            // mask has colbits low ones; with Value 0x2C, bit 2, colbits 1: (0x2C >> 2) &
             // 1 = 1, so the box is checked.
-            A &= B;
+            field &= mask;
             // A field of all ones, the value written on check, counts as checked.
-            if (A == B)
+            if (field == mask)
             {
                 Checked = true;
             }

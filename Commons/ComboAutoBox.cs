@@ -94,7 +94,7 @@ namespace Commons
         /// </summary>
         private void Start()
         {
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < itemsS.Length; i++)
             { itemsS[i] = ""; }
 
             foreach (string Str in values.Split('@'))
@@ -102,10 +102,10 @@ namespace Commons
 
                 if (Str.Contains("#"))
                 {
-                    string[] BBB = Str.Split('#');
+                    string[] bounds = Str.Split('#');
                     // Bounds must lie within 0..255, or itemsS throws an index error; lo above hi
                     // adds nothing.
-                    for (UInt32 i = UInt32.Parse(BBB[0]); i <= UInt32.Parse(BBB[1]); i++)
+                    for (UInt32 i = UInt32.Parse(bounds[0]); i <= UInt32.Parse(bounds[1]); i++)
                     {
                         // A range never overwrites a name already set by an earlier "$" entry, but
                         // a later "$" entry replaces a range number.
@@ -118,12 +118,12 @@ namespace Commons
                 else
                     if (Str.Contains("$"))
                     {
-                        string[] Z = Str.Split('$');
-                        itemsS[UInt32.Parse(Z[1], System.Globalization.NumberStyles.HexNumber)] = Z[0];
+                        string[] nameAndValue = Str.Split('$');
+                        itemsS[UInt32.Parse(nameAndValue[1], System.Globalization.NumberStyles.HexNumber)] = nameAndValue[0];
                     }
             }
             Items.Clear();
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < itemsS.Length; i++)
             {
                 if (itemsS[i] != "")
                 {
@@ -144,7 +144,7 @@ namespace Commons
             base.OnSelectedIndexChanged(e);
             if (SelectedItem == null) { return; }
             int item = -1;
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < itemsS.Length; i++)
             {
                 // Items follow the values in order, so the selected index names one value even
                 // when two values share the same text.
@@ -157,18 +157,18 @@ namespace Commons
 
         public void GetEEP(byte Value)
         {
-            int A = Value >> bit;
-            byte B = 0;
+            int field = Value >> bit;
+            byte mask = 0;
             for (int i = 0; i < colbits; i++)
             {
-                B += (byte)Math.Pow(2, i);
+                mask += (byte)Math.Pow(2, i);
             }
-            A &= B;
+            field &= mask;
             // A value with an item is selected by its place among the values, as two values may
             // share a text; one with no item sets SelectedItem to an empty string, which matches
             // no entry in Items.
-            if (itemsS[A] != "") { SelectedIndex = itemsS.Take(A).Count(s => s != ""); }
-            else { SelectedItem = itemsS[A]; }
+            if (itemsS[field] != "") { SelectedIndex = itemsS.Take(field).Count(s => s != ""); }
+            else { SelectedItem = itemsS[field]; }
         }
 
         public delegate void ERCHANGESTATUS();

@@ -145,15 +145,15 @@ namespace Commons
         /// </summary>
         public static byte ModifyEEPByte(byte EEP, byte b, byte countbits, byte val)
         {
-            byte WEEP = (byte)(EEP >> (countbits + b));
-            byte z = 0;
+            byte high = (byte)(EEP >> (countbits + b));
+            byte low = 0;
             for (int i = 0; i < b; i++)
             {
-                z += (byte)Math.Pow(2, i);
+                low += (byte)Math.Pow(2, i);
             }
-            z = (byte)(EEP & z);
+            low = (byte)(EEP & low);
             // val is not masked to countbits, so a larger val adds into the bits above.
-            EEP = (byte)((val << b) + (WEEP << (countbits + b)) + z);
+            EEP = (byte)((val << b) + (high << (countbits + b)) + low);
             return EEP;
         }
     }
