@@ -1565,8 +1565,7 @@ namespace ConfigControls
             }
             datatoser.Add((byte)(crc16 & 0xFF));
             datatoser.Add((byte)(crc16 >> 8));
-            byte[] bytes = (byte[])(datatoser.ToArray(typeof(byte)));
-            return bytes;
+            return (byte[])(datatoser.ToArray(typeof(byte)));
         }
         /// <summary>
         /// запись в порт
@@ -1617,8 +1616,7 @@ namespace ConfigControls
             }
             byte[] recivedbytes = new byte[lenght];
             byte attempts = 0;
-            int qq = 0;
-            int buf = 0;
+            int received = 0;
             do
             {
                 try
@@ -1626,14 +1624,13 @@ namespace ConfigControls
                     // SerialPort.Read may return fewer bytes than asked, so the loop keeps reading
                     // into the rest of the buffer; only timeouts count as attempts, so a slow but
                     // steady device is never cut off.
-                    qq = serialPort.Read(recivedbytes, buf, lenght - buf);
-                    buf += qq;
+                    received += serialPort.Read(recivedbytes, received, lenght - received);
                 }
                 catch
                 {
                     attempts++;
                 }
-            } while (buf < lenght && attempts <= 3);
+            } while (received < lenght && attempts <= 3);
             // Four timeouts in one reply (attempts 0..3 all failed) turn the whole reply into
             // null; callers treat null as "device does not answer".
             if (attempts > 3) 
@@ -1783,7 +1780,7 @@ namespace ConfigControls
         {
             // Progress is split evenly over the addresses 0..amountOfDevices; amountOfDevices must
             // not be 0 or the step becomes infinite.
-            double percent = 100d / (double)amountOfDevices;            
+            double percent = 100d / amountOfDevices;            
 
             byte i = 0;
             // Address 126 is tried first; when it answers, address 0 is skipped and the 126 answer
@@ -2021,19 +2018,19 @@ namespace ConfigControls
                     byte[] get = temp.bytes;
                     if (get != null)
                     {
-                        for (byte py = 0; py < counter; py++)
+                        for (byte offset = 0; offset < counter; offset++)
                         {
                             // Data in a reply starts at index 3, after the three header bytes.
-                            EEPROM[actual + py] = get[3 + py];
-                            int perc = (int)(actual + py);
-                            double percetec = (double)(100d / MaxEEP);
+                            EEPROM[actual + offset] = get[3 + offset];
+                            int perc = (int)(actual + offset);
+                            double percentPerByte = 100d / MaxEEP;
                             if (patcher)
                             {
                                 // In patch mode the read is one of three phases (read, write,
                                 // verify), so it fills only the first third of the bar.
-                                percetec = percetec / 3d;
+                                percentPerByte = percentPerByte / 3d;
                             }
-                            int percent = (int)(perc * percetec);
+                            int percent = (int)(perc * percentPerByte);
                             Connection.ReportProgress(percent, temp);
                         }
                     }
@@ -2181,20 +2178,20 @@ namespace ConfigControls
                 if (counter != 0)
                 {
                     byte[] Wbytes = new byte[counter];
-                    for (byte py = 0; py < counter; py++)
+                    for (byte offset = 0; offset < counter; offset++)
                     {
-                        Wbytes[py] = EEPROM[actual + py];
-                        int perc = (int)(actual + py);
-                        double percetec = (double)(100d / MaxEEP);
+                        Wbytes[offset] = EEPROM[actual + offset];
+                        int perc = (int)(actual + offset);
+                        double percentPerByte = 100d / MaxEEP;
                         if (patcher) 
                         {
-                            percetec = percetec / 3d;
+                            percentPerByte = percentPerByte / 3d;
                         }
                         else 
                         {
-                            percetec = percetec / 2d;
+                            percentPerByte = percentPerByte / 2d;
                         }
-                        int percent = (int)(perc * percetec);
+                        int percent = (int)(perc * percentPerByte);
                         if (patcher)
                         {
                             percent += 33;
@@ -2203,26 +2200,26 @@ namespace ConfigControls
                     }
                     byte[] bytes;
                     bytes = MakeQ(byte.Parse(currentdevice), "write", (byte)(actual & 0xFF), (byte)(actual >> 8), counter, Wbytes);
-                    bool answer = false;
+                    bool accepted = false;
                     byte attempts = 0;
-                    byte[] ansawer=null;
+                    byte[] reply=null;
                     bool checkans = false;
                     do
                     {
                         warning = WriteToPort(bytes);
                         // A write is acknowledged by a single byte; 0x55 means accepted.
-                        ansawer = ReadFromPort(1, true);
+                        reply = ReadFromPort(1, true);
                         if (Configure.CancellationPending)
                         {
                             e.Cancel = true;
                             return;
                         }
-                        if (ansawer != null)
+                        if (reply != null)
                         {
                             warning = "";
-                            if (ansawer[0] == 0x55)
+                            if (reply[0] == 0x55)
                             {
-                                answer = true;
+                                accepted = true;
                             }
                             else
                             {
@@ -2233,16 +2230,16 @@ namespace ConfigControls
                         attempts++;
                         // A missing or wrong acknowledgement is retried while attempts are 3 or
                         // fewer, four sends in all.
-                        checkans = ((ansawer == null || ansawer[0] != 0x55) && attempts <= 3);
+                        checkans = ((reply == null || reply[0] != 0x55) && attempts <= 3);
                     } while (checkans);
-                    if (ansawer == null)
+                    if (reply == null)
                     {
                         warning = "[E7]Прибор " + bytes[2].ToString() + " не отвечает";
                         Configure.ReportProgress((int)((actual + counter) / (MaxEEP / 100)), warning);                        
                         e.Cancel = true;
                         return;
                     }
-                    else if (!answer)
+                    else if (!accepted)
                     {
                         warning = "[E12]Прибор " + bytes[2].ToString() + ": Невозможно произвести запись";
                         Configure.ReportProgress((int)((actual + counter) / (MaxEEP / 100)), warning);
@@ -2394,19 +2391,19 @@ namespace ConfigControls
                     byte[] get = temp.bytes;
                     if (get != null)
                     {
-                        for (byte py = 0; py < counter; py++)
+                        for (byte offset = 0; offset < counter; offset++)
                         {                            
-                            int perc = (int)(actual + py);
-                            double percetec = (double)(100d / MaxEEP);
+                            int perc = (int)(actual + offset);
+                            double percentPerByte = 100d / MaxEEP;
                             if (patcher)
                             {
-                                percetec = percetec / 3d;
+                                percentPerByte = percentPerByte / 3d;
                             }
                             else
                             {
-                                percetec = percetec / 2d;
+                                percentPerByte = percentPerByte / 2d;
                             }
-                            int percent = (int)(perc * percetec);
+                            int percent = (int)(perc * percentPerByte);
                             if (patcher)
                             {
                                 // In patch mode verify is the last third of the bar (66..100%),
@@ -2420,7 +2417,7 @@ namespace ConfigControls
                             Verification.ReportProgress(percent, temp);
                             // The first byte that differs from the local memory copy ends
                             // verification as failed; no reset is sent then.
-                            if (EEPROM[actual + py] != get[3 + py]) e.Cancel = true;
+                            if (EEPROM[actual + offset] != get[3 + offset]) e.Cancel = true;
                             if (e.Cancel == true) return;
                         }
                     }
@@ -2731,9 +2728,9 @@ namespace ConfigControls
         #region Проверка попадания в диапазон
         private bool DeveloperSettings(uint i)
         {            
-            foreach (uint iteratior in DevelopBytes)
+            foreach (uint address in DevelopBytes)
             {
-                if (iteratior == i)
+                if (address == i)
                 {
                     return true;
                 }
@@ -2817,7 +2814,7 @@ namespace ConfigControls
 
                 XmlElement nodeEEPROMBuf = xmlBuffer.CreateElement("Байты");
                 nodeRootBuf.AppendChild(nodeEEPROMBuf);
-                byte timer = 0;
+                byte byteInGroup = 0;
                 // Saving starts at address 4 and leaves out the write-session counter and every
                 // address XmlFileBorders rejects, so loading a file never overwrites these bytes.
                 for (int i = 4; i < EEPROM.Length; i++)
@@ -2828,24 +2825,24 @@ namespace ConfigControls
                         XmlText textBuf = xmlBuffer.CreateTextNode(EEPROM[i].ToString());
                         nodeBuf.SetAttribute("Адрес", "0x" + i.ToString("X4"));
                         // Inside the key range one user name is written per four bytes, on the
-                        // first byte of each group; timer counts 0..3 within the group.
+                        // first byte of each group; byteInGroup counts 0..3 within the group.
                         if (i >= A_1stKey && i <= A_LastKeyByte)
                         {
-                            if (timer == 0)
+                            if (byteInGroup == 0)
                             {
                                 if (Get_Tvalues != null) 
                                 {
                                     nodeBuf.SetAttribute("Имя_пользователя", Get_Tvalues(CommonS.CalcKey(i / 4 - 1, 2)));
                                 }
-                                timer++;
+                                byteInGroup++;
                             }
-                            else if (timer == 3)
+                            else if (byteInGroup == 3)
                             {
-                                timer = 0;
+                                byteInGroup = 0;
                             }
                             else 
                             {
-                                timer++;
+                                byteInGroup++;
                             }
                         }
                         nodeBuf.AppendChild(textBuf);
@@ -2877,15 +2874,14 @@ namespace ConfigControls
             // An address is out of bounds when it is listed in EmptyBytes or above MaxEEP; MaxEEP
             // + 5 only serves as a value no address in range can equal.
             uint buf = MaxEEP+5;
-            foreach (uint iteratior in EmptyBytes) 
+            foreach (uint address in EmptyBytes) 
             {
-                if (iteratior == i)
+                if (address == i)
                 {
                     buf = i;
                 }
             }
-            bool result = !(i == buf || i > MaxEEP);
-            return result;
+            return !(i == buf || i > MaxEEP);
         }
         #endregion
         #endregion
